@@ -51,8 +51,6 @@ namespace FlatFilePlugin
             //There is a chance that someone may mess up the XML file.  So do some checking and see if we have the needed parts
             if (string.IsNullOrEmpty(_config.WatchFolderPath))  //need a folder to monitor jobs  set up a default 
             {
-                // The trailing separator matters: JobStatusHandler appends its file names straight
-                // onto this path.
                 var defaultWatchFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\PTI\\PTLab\\WatchFolder\\";
                 _logger.LogMessage("NO HOT FOLDER DEFINED USING DEFAULT " + defaultWatchFolder);
 
@@ -84,8 +82,6 @@ namespace FlatFilePlugin
                     _logger.LogMessage("Watch folder defined in XML Does not Exist try creating ");
                     try
                     {
-                        // A path from the XML is used as written, so without a trailing separator
-                        // the status files land beside the folder with the folder name as prefix.
                         Directory.CreateDirectory(_config.WatchFolderPath);
                     }
                     catch (Exception e)
@@ -114,22 +110,21 @@ namespace FlatFilePlugin
                 }
 
                 DirectoryInfo di = null;
+                FileInfo[] rgFiles = null;
                 try
                 {
-                    // This constructor does not check that the folder exists; a missing folder
-                    // shows up as a GetFiles exception instead.
+                    // The constructor does not check that the folder exists, so a missing folder
+                    // is caught here when GetFiles lists it.
                     di = new DirectoryInfo(_config.WatchFolderPath);
-
+                    rgFiles = di.GetFiles();
                 }
                 catch (Exception)
                 {
                     _logger.LogMessage("Directory Not Found): " + _config.WatchFolderPath);
                 }
 
-                if (di != null)
+                if (rgFiles != null)
                 {
-
-                    FileInfo[] rgFiles = di.GetFiles();
                     foreach (var fi in rgFiles)
                     {
                         // Extension includes the dot, so "job.TXT" matches and "job.txt.bak" does

@@ -23,9 +23,8 @@ namespace FlatFilePlugin
             _currentJobs = new List<XMLJobStatus>();
             _completedJobs = new List<XMLJobStatus>();
             _logger = Logger.Instance;
-            // Plain concatenation, so pathForFiles must end with a separator.
-            _currentFile = (pathForFiles + "CurrentSlideJobs.xml");
-            _completedFile = (pathForFiles + "CompletedSlideJobs.xml");
+            _currentFile = Path.Combine(pathForFiles, "CurrentSlideJobs.xml");
+            _completedFile = Path.Combine(pathForFiles, "CompletedSlideJobs.xml");
             // A missing or unreadable file leaves the list empty; a read error is only logged.
             DeSerializeCurrentJobs();
             DeSerializeCompletedJobs();
@@ -66,11 +65,11 @@ namespace FlatFilePlugin
                 {
                     try
                     {
-                        // If Deserialize throws, fsIn is never closed and the file stays open.
-                        FileStream fsIn = new FileStream(_currentFile, FileMode.Open);
-                        XmlSerializer reader = new XmlSerializer(typeof(List<XMLJobStatus>));
-                        _currentJobs = (List<XMLJobStatus>)reader.Deserialize(fsIn);
-                        fsIn.Close();
+                        using (FileStream fsIn = new FileStream(_currentFile, FileMode.Open))
+                        {
+                            XmlSerializer reader = new XmlSerializer(typeof(List<XMLJobStatus>));
+                            _currentJobs = (List<XMLJobStatus>)reader.Deserialize(fsIn);
+                        }
                     }
                     catch (Exception e)
                     {
@@ -110,10 +109,11 @@ namespace FlatFilePlugin
                 {
                     try
                     {
-                        FileStream fsIn = new FileStream(_completedFile, FileMode.Open);
-                        XmlSerializer reader = new XmlSerializer(typeof(List<XMLJobStatus>));
-                        _completedJobs = (List<XMLJobStatus>)reader.Deserialize(fsIn);
-                        fsIn.Close();
+                        using (FileStream fsIn = new FileStream(_completedFile, FileMode.Open))
+                        {
+                            XmlSerializer reader = new XmlSerializer(typeof(List<XMLJobStatus>));
+                            _completedJobs = (List<XMLJobStatus>)reader.Deserialize(fsIn);
+                        }
                     }
                     catch (Exception e)
                     {

@@ -71,6 +71,7 @@ namespace FlatFilePlugin
            // Every message goes out as Error, whatever its meaning, because only Error passes the
            // listener filter.
            mySource.TraceEvent(TraceEventType.Error, 1, message);
+           mySource.Flush();
         }
     }
 }
