@@ -48,9 +48,9 @@ namespace FlatFilePlugin.Tests
             return _container.GetExportedValue<IPTPlugin>();
         }
 
-        IPTPlugin Start()
+        IPTPlugin Start(string watchFolder = null)
         {
-            var plugin = Load(_watchFolder);
+            var plugin = Load(watchFolder ?? _watchFolder);
             plugin.StartPlugin();
             _started.Add(plugin);
             return plugin;
@@ -246,9 +246,7 @@ namespace FlatFilePlugin.Tests
         [Fact]
         public void AWatchFolderThatCannotBeCreatedIsLoggedAndTheWorkerGoesOn()
         {
-            var plugin = Load("/proc/nope/");
-            plugin.StartPlugin();
-            _started.Add(plugin);
+            Start("/proc/nope/");
 
             Thread.Sleep(3000);
 
