@@ -135,7 +135,8 @@ namespace FlatFilePlugin
                                 _logger.LogMessage("Found New Job (txt): " + fi.FullName);
                                 // A failed file is not deleted, so it is tried again on every
                                 // two-second pass.
-                                if (!(StartJob(fi.FullName))) //it will put on jobs array list if response is true
+                                var fileJobs = new ArrayList();
+                                if (!(StartJob(fi.FullName, fileJobs))) //it will put the file's jobs on fileJobs if response is true
                                 {
                                     _logger.LogMessage("StartJob Failed Deleting" + fi.FullName);
                                 }
@@ -145,6 +146,9 @@ namespace FlatFilePlugin
                                     try
                                     {
                                         File.Delete(fi.FullName);
+                                        // Queued only once the file is gone, so a file that stays
+                                        // is not queued again on the next pass.
+                                        _jobs.AddRange(fileJobs);
                                     }
                                     catch (Exception e)
                                     {
@@ -166,10 +170,10 @@ namespace FlatFilePlugin
         }
 
         /// <summary>
-        /// Adds one job per non-empty line; the file path is kept on each so status records can
-        /// point back to it.
+        /// Adds one job per non-empty line to fileJobs; the file path is kept on each so status
+        /// records can point back to it.
         /// </summary>
-        private Boolean StartJob(string jobFile)
+        private Boolean StartJob(string jobFile, ArrayList fileJobs)
         {
             //this will load the job file and put a job on the list for each line
 
@@ -203,9 +207,7 @@ namespace FlatFilePlugin
                         job.PluginFrom = this.Name;
                         job.JobType = PTJobType.png; //Since this is a flat file plugin - there is  no data so it is just a tag
                         job.JobData = line;
-                        // Jobs already added stay queued even if a later read throws and false is
-                        // returned.
-                        _jobs.Add(job);
+                        fileJobs.Add(job);
                     }
                     tr.Close();
                 }

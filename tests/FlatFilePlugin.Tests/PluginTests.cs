@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -219,6 +220,23 @@ namespace FlatFilePlugin.Tests
             WaitForJob(plugin, "1");
 
             Assert.Equal(new[] { "1:Waiting" }, Records("CurrentSlideJobs.xml"));
+        }
+
+        [Fact]
+        public void AJobFileThatCannotBeDeletedIsQueuedOnceItIsGone()
+        {
+            Directory.CreateDirectory(_watchFolder);
+            var jobFile = DropJobFile("kept.txt", "only\n");
+            // The immutable flag keeps even root from deleting the file.
+            Process.Start("chattr", "+i " + jobFile).WaitForExit();
+            var plugin = Start();
+            Thread.Sleep(5000);
+            Process.Start("chattr", "-i " + jobFile).WaitForExit();
+
+            WaitForJob(plugin, "1");
+
+            Assert.False(File.Exists(jobFile));
+            Assert.Null(plugin.GetNextJob("2"));
         }
 
         [Fact]
