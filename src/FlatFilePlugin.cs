@@ -182,9 +182,9 @@ namespace FlatFilePlugin
             try
             {
                 _logger.LogMessage("Open " + jobFile);
-                // FileShare.ReadWrite lets a file still being written by another process be
-                // opened.
-                using (var fs = new FileStream(jobFile, FileMode.Open,FileAccess.Read, FileShare.ReadWrite))
+                // FileShare.Read keeps a file still being written by another process from being
+                // opened, so it is tried again on the next pass.
+                using (var fs = new FileStream(jobFile, FileMode.Open,FileAccess.Read, FileShare.Read))
                 {
                     TextReader tr = new StreamReader(fs);
                     _logger.LogMessage("Read " + jobFile);
