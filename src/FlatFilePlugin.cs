@@ -25,7 +25,8 @@ namespace FlatFilePlugin
             var pluginConfigFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\PTI\\PTLab\\Plugins";
             var configXmlFile = pluginConfigFolder + "\\FlatFilePlugin.xml";
 
-            _jobs = new ArrayList();
+            // Synchronized, as the worker thread fills the list while the host empties it.
+            _jobs = ArrayList.Synchronized(new ArrayList());
             _logger = Logger.Instance;
 
 
@@ -265,7 +266,7 @@ namespace FlatFilePlugin
         }
 
         /// <summary>
-        /// _jobs is filled by the worker thread and emptied here without a lock.
+        /// _jobs is filled by the worker thread and emptied here; only the host takes jobs off it.
         /// </summary>
         public IPTPluginJob GetNextJob(string jobID) //provide the next job -- return null if there are no jobs todo
         {
