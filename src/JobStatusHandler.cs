@@ -34,21 +34,20 @@ namespace FlatFilePlugin
         {
             _logger.LogMessage("SerializeCurrentJobs");
 
-            // File.Create truncates first, so if serializing fails the file is left empty or
-            // partial.
+            // Serialized in memory first, so if serializing fails the file is left as it was.
             lock (_currentJobs)
             {
-                Stream stream = File.Create(_currentFile);
+                var stream = new MemoryStream();
                 try
                 {
                     XmlSerializer writer = new XmlSerializer(typeof(List<XMLJobStatus>));
                     writer.Serialize(stream, _currentJobs);
+                    File.WriteAllBytes(_currentFile, stream.ToArray());
                 }
                 catch (Exception e)
                 {
                     _logger.LogMessage("Exception Serializing "+e.Message);
                 }
-                stream.Close();
             }
 
             _logger.LogMessage("SerializeCurrentJobs Return");
@@ -85,17 +84,17 @@ namespace FlatFilePlugin
             _logger.LogMessage("SerializeCompletedJobs");
             lock (_completedJobs)
             {
-                Stream stream = File.Create(_completedFile);
+                var stream = new MemoryStream();
                 try
                 {
                     XmlSerializer writer = new XmlSerializer(typeof(List<XMLJobStatus>));
                     writer.Serialize(stream, _completedJobs);
+                    File.WriteAllBytes(_completedFile, stream.ToArray());
                 }
                 catch (Exception e)
                 {
                     _logger.LogMessage("Exception in SerializeCompletedJobs " + e.Message);
                 }
-                stream.Close();
             }
             _logger.LogMessage("SerializeCompletedJobs Return");
         }
