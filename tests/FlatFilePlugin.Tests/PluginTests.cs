@@ -202,6 +202,8 @@ namespace FlatFilePlugin.Tests
             DropJobFile("one.txt", "only\n");
             WaitForJob(plugin, "1");
             plugin.StopPlugin();
+            // An unreadable completed-jobs file is skipped and rewritten on the first report.
+            DropJobFile("CompletedSlideJobs.xml", "<bad");
 
             var restarted = Start();
             Report(restarted, "1", "CompletedSuccessfully");
