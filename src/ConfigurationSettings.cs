@@ -41,8 +41,7 @@ namespace FlatFilePlugin
             using (var fs = new FileStream(configFile, FileMode.Open))
             {
                 var xs = new XmlSerializer(typeof(ConfigData));
-                ConfigData configData = (ConfigData)xs.Deserialize(fs);
-                return configData;
+                return (ConfigData)xs.Deserialize(fs);
             }
         }
 
