@@ -233,6 +233,7 @@ namespace FlatFilePlugin.Tests
             Process.Start("chattr", "+i " + jobFile).WaitForExit();
             var plugin = Start();
             Thread.Sleep(5000);
+            Assert.True(File.Exists(jobFile));
             Process.Start("chattr", "-i " + jobFile).WaitForExit();
 
             WaitForJob(plugin, "1");
